@@ -9,8 +9,7 @@ using BotWorker.Models.Dto;
 using Hydra.Http;
 using Hydra.Http.Body;
 using Hydra.Http.Extents;
-using Hydra.IEnumerable.Extents;
-using Hydra.Uri.Extents;
+using BotWorker.Extents;
 
 namespace BotWorker;
 

@@ -2,7 +2,6 @@ using BotWorker.Abstractions.IModels;
 using BotWorker.Abstractions.IServices;
 using BotWorker.Extents;
 using BotWorker.Models.Dto;
-using Hydra.IEnumerable;
 
 namespace BotWorker
 {

@@ -1,0 +1,10 @@
+namespace BotWorker.Models.Dto
+{
+    public enum EErrorStatus
+    {
+        NoError,
+        NonBlocking,
+        Critical,
+        CommunicationError
+    }
+}

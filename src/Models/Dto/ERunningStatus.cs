@@ -1,0 +1,11 @@
+namespace BotWorker.Models.Dto
+{
+    public enum ERunningStatus
+    {
+        Running,
+        Disable,
+        Waiting,
+        Initialized,
+        Stopped
+    }
+}
