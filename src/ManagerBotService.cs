@@ -71,7 +71,7 @@ namespace BotWorker
             botDisplayInfos.Tags ??= [];
 
             // Default tags from the constructor are merged into the worker's tags on every call.
-            botDisplayInfos.Tags.MergeLeft(this.bm);
+            botDisplayInfos.Tags = botDisplayInfos.Tags.MergeLeft(this.bm);
 
             return botDisplayInfos;
         }
