@@ -12,7 +12,7 @@ namespace BotWorker.Extents
         {
             var pathEles = new List<string>() { uri.LocalPath.Trim('/') };
             foreach (var ele in pathElements)
-                pathEles.Add(HttpUtility.UrlEncode(ele.Trim('/')));
+                pathEles.Add(Uri.EscapeDataString(ele.Trim('/')));
             var query = "";
             if (queryParams != null)
             {
