@@ -44,7 +44,7 @@ namespace BotWorker
         public async Task<IEnumerable<BotStateMin>> GetBots()
         {
             List<BotStateMin> botStateMins = [];
-            foreach (var botWorker in this._botWorkers)
+            foreach (var botWorker in this._botWorkers.ToArray())
             {
                 botStateMins.Add(await botWorker.GetBotStateMin());
             }
@@ -54,7 +54,7 @@ namespace BotWorker
         public async Task<IEnumerable<BotDisplayInfos>> GetDisplayInfos()
         {
             List<BotDisplayInfos> botDisplayInfos = [];
-            foreach (var botWorker in this._botWorkers)
+            foreach (var botWorker in this._botWorkers.ToArray())
             {
                 botDisplayInfos.Add(await GetDisplayInfos(botWorker.Identifier));
             }
@@ -79,7 +79,7 @@ namespace BotWorker
         public async Task<IEnumerable<BotStateInfos>> GetStateInfos()
         {
             var botStateInfos = new List<BotStateInfos>();
-            foreach (var botWorker in this._botWorkers)
+            foreach (var botWorker in this._botWorkers.ToArray())
             {
                 botStateInfos.Add(await botWorker.GetBotStateInfosAsync());
             }
