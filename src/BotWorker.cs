@@ -49,6 +49,7 @@ public class BotWorker<T>(
 
     //Cancellation token for kill the task if canceled
     private CancellationTokenSource? _cancellationTokenSource;
+    private CancellationToken _stoppingToken;
 
     //Log and infos persisted
     private BotStateInfos? _botStateInfos;
@@ -111,6 +112,7 @@ public class BotWorker<T>(
     /// <returns></returns>
     protected override async Task ExecuteAsync(CancellationToken stoppingToken)
     {
+        _stoppingToken = stoppingToken;
         try
         {
             var criticalRetry = 0;
@@ -169,8 +171,8 @@ public class BotWorker<T>(
         }
         catch (TaskCanceledException)
         {
-            // When the host stops, the job token is cancelled too, so a running job does not
-            // outlive the host. The cancellation is rethrown so the host still sees the stop.
+            // The job token was already cancelled when the host stopped. The cancellation is
+            // rethrown so the host still sees the stop.
             KillCurrentTask();
             throw;
         }
@@ -336,8 +338,9 @@ public class BotWorker<T>(
     {
         _cancelationSemaphore.Wait();
         // One source is shared by every pass until KillCurrentTask cancels it. After that, the
-        // next call creates a new one, so later passes are not cancelled.
-        _cancellationTokenSource ??= new CancellationTokenSource();
+        // next call creates a new one, so later passes are not cancelled. It is linked to the host's
+        // stopping token, so a running job does not outlive the host.
+        _cancellationTokenSource ??= CancellationTokenSource.CreateLinkedTokenSource(_stoppingToken);
 
         var token = _cancellationTokenSource.Token;
         _cancelationSemaphore.Release();

@@ -86,4 +86,16 @@ public class BotWorkerTests
         await app.Manager().KillCurrentTask(id);
         await Until(() => probe.Catched is OperationCanceledException);
     }
+
+    [Fact]
+    public async Task HostStopCancelsTheRunningJob()
+    {
+        var probe = new BotProbe { Job = token => Task.Delay(Timeout.Infinite, token) };
+        await using var app = await Start(probe);
+        await Until(() => app.Worker().GetRunningStatus().Result == ERunningStatus.Running);
+
+        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(5));
+        await app.StopAsync(timeout.Token);
+        Assert.IsAssignableFrom<OperationCanceledException>(probe.Catched);
+    }
 }
