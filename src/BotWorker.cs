@@ -46,6 +46,7 @@ public class BotWorker<T>(
 
     //Current bot task
     private Task? _bot;
+    private readonly object _botLock = new();
 
     //Cancellation token for kill the task if canceled
     private CancellationTokenSource? _cancellationTokenSource;
@@ -126,8 +127,9 @@ public class BotWorker<T>(
                     // A fresh StartBot pass is only created when there is no pass yet or the
                     // previous one is no longer awaiting. A pass still in progress, for example
                     // one started by ExcuteOnce, is awaited again instead of being run twice.
-                    if (_bot == null || _bot.Status != TaskStatus.WaitingForActivation)
-                        _bot = StartBot(canLaunchTask, GetCancelationToken());
+                    lock (_botLock)
+                        if (_bot == null || _bot.Status != TaskStatus.WaitingForActivation)
+                            _bot = StartBot(canLaunchTask, GetCancelationToken());
 
                     await _bot;
                     // The retry counter resets after any pass that completes, so only consecutive
@@ -324,10 +326,13 @@ public class BotWorker<T>(
     {
         // This uses the same guard as the main loop, so an on-demand run joins a pass that is
         // still in progress rather than racing it.
-        if (_bot == null || _bot.Status != TaskStatus.WaitingForActivation)
-            _bot = StartBot(true, GetCancelationToken());
+        lock (_botLock)
+        {
+            if (_bot == null || _bot.Status != TaskStatus.WaitingForActivation)
+                _bot = StartBot(true, GetCancelationToken());
 
-        return _bot;
+            return _bot;
+        }
     }
     
     /// <summary>
