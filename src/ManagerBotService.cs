@@ -11,15 +11,15 @@ namespace BotWorker
     /// </summary>
     public class ManagerBotService : IManagerBotService
     {
-        private Type[] bl;
-        private Dictionary<string, string> bm;
+        private Type[] _typeRetryExceptions;
+        private Dictionary<string, string> _defaultTags;
 
         private readonly HashSet<IBotWorker> _botWorkers;
         private readonly SemaphoreSlim _hashSetBotworkerSemaphore;
         public ManagerBotService(Type[] typeRetryExceptions, Dictionary<string, string> defaultTags)
         {
-            bl = typeRetryExceptions;
-            bm = defaultTags;
+            _typeRetryExceptions = typeRetryExceptions;
+            _defaultTags = defaultTags;
 
             this._botWorkers = new HashSet<IBotWorker>();
             this._hashSetBotworkerSemaphore = new SemaphoreSlim(1, 1);
@@ -32,7 +32,7 @@ namespace BotWorker
             _botWorkers.Add(botWorker);
             // A null list of retry exception types becomes an empty array, so each worker always
             // receives an array.
-            botWorker.AddTypeRetryException(bl ?? []);
+            botWorker.AddTypeRetryException(_typeRetryExceptions ?? []);
 
             _hashSetBotworkerSemaphore.Release();
 
@@ -71,7 +71,7 @@ namespace BotWorker
             botDisplayInfos.Tags ??= [];
 
             // Default tags from the constructor are merged into the worker's tags on every call.
-            botDisplayInfos.Tags = botDisplayInfos.Tags.MergeLeft(this.bm);
+            botDisplayInfos.Tags = botDisplayInfos.Tags.MergeLeft(this._defaultTags);
 
             return botDisplayInfos;
         }
