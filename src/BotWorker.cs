@@ -198,10 +198,9 @@ public class BotWorker<T>(
         // The scope lives for one pass, so T and its scoped dependencies are created again on
         // every check and released at its end.
         using var scope = serviceProvider.CreateScope();
-        var serve = scope.ServiceProvider;
 
         //Set technical informations
-        var botService = serve.GetService<T>()!;
+        var botService = scope.ServiceProvider.GetService<T>()!;
 
         // Types go into a set, so adding the same types again on each pass leaves no duplicates.
         AddTypeRetryException(botService.TypeRetryExceptions);

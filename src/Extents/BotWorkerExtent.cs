@@ -38,7 +38,6 @@ namespace BotWorker.Extents
             var stateInfos = botWorker.GetBotStateInfos();
             stateInfos.BotId = botWorker.Identifier; 
             stateInfos.ErrorStatus = botWorker.ErrorStatus;
-            stateInfos.BotId = botWorker.Identifier; 
             stateInfos.RunningStatus = await botWorker.GetRunningStatus();
 
             return stateInfos;
