@@ -91,17 +91,17 @@ public class BotWorkerApiHelper
     }
     public async Task<IEnumerable<BotStateMin>> GetBots(IEnumerable<ApiInfo> apiInfos)
     {
-        List<Task<IEnumerable<BotStateMin>>> _Tasks =[];
+        List<Task<IEnumerable<BotStateMin>>> tasks =[];
         foreach(var apiInfo in apiInfos)
         {
-            _Tasks.Add(GetBots(apiInfo));
+            tasks.Add(GetBots(apiInfo));
         }
 
-        await Task.WhenAll(_Tasks);
+        await Task.WhenAll(tasks);
         // Safe to read Result here: every per-endpoint call catches its own exceptions, so WhenAll
         // never faults and each task has already completed. Results are concatenated in the order
         // the endpoints were enumerated.
-        return _Tasks.SelectMany(t=>t.Result);
+        return tasks.SelectMany(t=>t.Result);
     }
 
     private async Task<IEnumerable<BotStateMin>> GetBots(ApiInfo apiInfo)
@@ -198,11 +198,11 @@ public class BotWorkerApiHelper
     }
     public async Task<IEnumerable<BotDisplayInfos>> GetBotDisplayInfos(IEnumerable<ApiInfo> apiInfos)
     {
-        List<Task<IEnumerable<BotDisplayInfos>>> _Tasks =[];
-        _Tasks.AddRange(apiInfos.Select(GetBotDisplayInfos));
+        List<Task<IEnumerable<BotDisplayInfos>>> tasks =[];
+        tasks.AddRange(apiInfos.Select(GetBotDisplayInfos));
 
-        await Task.WhenAll(_Tasks);
-        return _Tasks.SelectMany(t=>t.Result);
+        await Task.WhenAll(tasks);
+        return tasks.SelectMany(t=>t.Result);
     }
 
     private async Task<IEnumerable<BotDisplayInfos>> GetBotDisplayInfos(ApiInfo apiInfo)
@@ -288,11 +288,11 @@ public class BotWorkerApiHelper
     }
     public async Task<IEnumerable<BotStateInfos>> GetBotStateInfos(IEnumerable<ApiInfo> apiInfos)
     {
-        List<Task<IEnumerable<BotStateInfos>>> _Tasks =[];
-        _Tasks.AddRange(apiInfos.Select(GetBotStateInfos));
+        List<Task<IEnumerable<BotStateInfos>>> tasks =[];
+        tasks.AddRange(apiInfos.Select(GetBotStateInfos));
 
-        await Task.WhenAll(_Tasks);
-        return _Tasks.SelectMany(t=>t.Result);
+        await Task.WhenAll(tasks);
+        return tasks.SelectMany(t=>t.Result);
     }
 
     private async Task<IEnumerable<BotStateInfos>> GetBotStateInfos(ApiInfo apiInfo)
