@@ -131,15 +131,15 @@ public class BotWorkerApiHelper
             // HasError is cleared as soon as the status is successful, before the body is parsed;
             // a parse failure below sets it again.
             apiInfo.HasError = false;
-            var botStateInfos = await respons.ReadJsonContent<List<BotStateMin>>();
-            foreach(var bot in botStateInfos)
+            var botStateMins = await respons.ReadJsonContent<List<BotStateMin>>();
+            foreach(var bot in botStateMins)
             {
                 // This is the only way ids get routed: a bot id becomes usable by GetBot, PatchBot
                 // and the commands only after some list call has returned it. If two endpoints
                 // report the same id, the last response to arrive wins.
                 _identifierApiInfos[bot.BotId] = apiInfo;
             }
-            return botStateInfos;
+            return botStateMins;
         }
         catch(Exception e)
         {
@@ -178,8 +178,7 @@ public class BotWorkerApiHelper
                 return null;
             }
             apiInfo.HasError = false;
-            var botStateInfos = await respons.ReadJsonContent<BotStateMin>();
-            return botStateInfos;
+            return await respons.ReadJsonContent<BotStateMin>();
         }
         catch(Exception e)
         {
@@ -227,14 +226,14 @@ public class BotWorkerApiHelper
                 // state.
                 return [];
             }
-            var botStateInfos = await respons.ReadJsonContent<IEnumerable<BotDisplayInfos>>();
-            foreach(var bot in botStateInfos)
+            var botDisplayInfos = await respons.ReadJsonContent<IEnumerable<BotDisplayInfos>>();
+            foreach(var bot in botDisplayInfos)
             {
                 // Display infos are keyed by Identifier rather than BotId, but both feed the same
                 // id map, so either call is enough to make an id routable.
                 _identifierApiInfos[bot.Identifier] = apiInfo;
             }
-            return botStateInfos;
+            return botDisplayInfos;
         }
         catch(Exception e)
         {
